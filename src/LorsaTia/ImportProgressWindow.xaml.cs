@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace LorsaTia
+{
+    /// <summary>
+    /// ImportProgressWindow.xaml の相互作用ロジック
+    /// </summary>
+    public partial class ImportProgressWindow : Window
+    {
+        /// <summary>
+        /// Shown modelessly during an import and closed by the owner; it has no logic of its own.
+        /// </summary>
+        public ImportProgressWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
