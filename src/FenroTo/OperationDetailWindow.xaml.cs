@@ -92,16 +92,16 @@ namespace FenroTo
                 var row =
                     new
                     {
-                        到着時刻 =
+                        ArrivalTime =
                             reader["到着時刻"]?.ToString() ?? "",
 
-                        出発時刻 =
+                        DepartureTime =
                             reader["出発時刻"]?.ToString() ?? "",
 
-                        作業名称 =
+                        WorkName =
                             reader["作業名称"]?.ToString() ?? "",
 
-                        作業場所 =
+                        WorkPlace =
                             reader["作業場所"]?.ToString() ?? ""
                     };
 

@@ -125,6 +125,7 @@ namespace FenroTo
 
         private void PrintButton_Click(object sender, RoutedEventArgs e)
         {
+            PrintDocumentViewer.Print();
         }
 
 
