@@ -48,9 +48,15 @@ namespace FenroTo
                 using (var connection = new SqliteConnection("Data Source=" + dbPath))
                 {
                     connection.Open();
-                    // Fills the summary only when the database file already exists; a first launch
-                    // leaves the labels as designed.
-                    UpdateDatabaseInformation(connection);
+
+                    // A failed import can leave the file without the table, so the summary is
+                    // filled only when ITPData exists; a first launch leaves the labels as designed.
+                    using var command = connection.CreateCommand();
+                    command.CommandText =
+                        "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'ITPData'";
+
+                    if (Convert.ToInt64(command.ExecuteScalar()) > 0)
+                        UpdateDatabaseInformation(connection);
                 }
             }
 
