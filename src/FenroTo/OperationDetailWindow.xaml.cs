@@ -1,8 +1,6 @@
-using LorsaTia;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace FenroTo
 {

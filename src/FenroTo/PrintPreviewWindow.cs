@@ -1,12 +1,8 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Markup;
-using System.Windows.Xps;
-using System.Windows.Xps.Packaging;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 
 namespace FenroTo
